@@ -15,6 +15,8 @@ namespace PrintOrder
         private Button btnLogin;
         private TextBox txtUsername;
         private TextBox txtPassword;
+        private Label lblUsername;
+        private Label lblPassword;
 
         public LoginForm()
         {
@@ -100,6 +102,8 @@ namespace PrintOrder
             btnLogin = new Button();
             txtUsername = new TextBox();
             txtPassword = new TextBox();
+            lblUsername = new Label();
+            lblPassword = new Label();
             SuspendLayout();
 
             btnLogin.Location = new Point(163, 204);
@@ -112,22 +116,32 @@ namespace PrintOrder
 
             txtUsername.Location = new Point(124, 51);
             txtUsername.Name = "txtUsername";
-            txtUsername.PlaceholderText = "نام کاربری";
             txtUsername.Size = new Size(217, 27);
             txtUsername.TabIndex = 1;
 
             txtPassword.Location = new Point(124, 116);
             txtPassword.Name = "txtPassword";
-            txtPassword.PlaceholderText = "کلمه عبور";
             txtPassword.Size = new Size(217, 27);
             txtPassword.TabIndex = 2;
 
-            AutoScaleDimensions = new SizeF(8F, 20F);
+            lblUsername.AutoSize = true;
+            lblUsername.Location = new Point(347, 54);
+            lblUsername.Name = "lblUsername";
+            lblUsername.Text = "نام کاربری";
+
+            lblPassword.AutoSize = true;
+            lblPassword.Location = new Point(347, 119);
+            lblPassword.Name = "lblPassword";
+            lblPassword.Text = "کلمه عبور";
+
+            AutoScaleDimensions = new SizeF(6F, 13F);
             AutoScaleMode = AutoScaleMode.Font;
             ClientSize = new Size(459, 278);
             Controls.Add(txtPassword);
             Controls.Add(txtUsername);
             Controls.Add(btnLogin);
+            Controls.Add(lblUsername);
+            Controls.Add(lblPassword);
             Name = "LoginForm";
             Text = "LoginForm";
             Load += LoginForm_Load;
@@ -170,7 +184,6 @@ namespace PrintOrder
         {
             System.Windows.Forms.Application.EnableVisualStyles();
             System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-            System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
         }
     }
 }
