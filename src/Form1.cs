@@ -6,7 +6,7 @@ namespace PrintOrder
 {
     public class Form1 : Form
     {
-        private const string BASE_URL = "https://orders.example";
+        private static readonly string BASE_URL = Environment.GetEnvironmentVariable("ORDERS_BASE_URL") ?? "https://orders.example";
 
         private int _currentBusinessId;
         private string _currentBusinessName;

@@ -9,7 +9,7 @@ namespace PrintOrder
 {
     public class LoginForm : Form
     {
-        private const string API_URL = "https://orders.example/api/Auth/login";
+        private static readonly string API_URL = (Environment.GetEnvironmentVariable("ORDERS_BASE_URL") ?? "https://orders.example") + "/api/Auth/login";
 
         private System.ComponentModel.IContainer components = null;
         private Button btnLogin;
