@@ -2,7 +2,10 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json;
 
 namespace PrintOrder.Tests
@@ -53,6 +56,51 @@ namespace PrintOrder.Tests
             WaitFor(() => window.Log.Contains($"Order {id} confirmed."));
             Assert.Contains($"SignalR: New Order {id} Notification.", window.Log);
             Assert.Equal("[]", server.Pending());
+        }
+
+        [Fact]
+        public void AnUnreachableServerIsReportedAndTheWindowsStayOpen()
+        {
+            Assert.Equal((DialogResult.Cancel, "خطای شبکه", true), SignIn("demo", "demo123"));
+            using var window = new MainWindow();
+            WaitFor(() => window.Status == "Connection Failed (Retrying...)");
+            WaitFor(() => window.Log.Contains("API Check Error"));
+        }
+
+        [Fact]
+        public void TheManualButtonChecksForPendingOrdersByItself()
+        {
+            using var window = new MainWindow();
+            // With no server, the start and each 10 s tick log an API error. Right after the first tick,
+            // the click has the server to itself: the next tick would connect before it checked.
+            WaitFor(() => Regex.Matches(window.Log, "API Check Error").Count == 2);
+            using var server = new OrderServer();
+            var id = server.PlaceOrder();
+            window.ClickManualCheck();
+            WaitFor(() => window.Log.Contains($"Order {id} confirmed."));
+            var log = window.Log;
+            Assert.DoesNotContain("SignalR Connected.", log.Substring(0, log.IndexOf($"Order {id} Printed.")));
+            Assert.Equal("[]", server.Pending());
+        }
+
+        [Fact]
+        public void AfterALostConnectionTheTimerReconnectsAndPrintsWhatIsPending()
+        {
+            MainWindow window;
+            using (new OrderServer())
+            {
+                window = new MainWindow();
+                WaitFor(() => window.Status == "Connected (Online)");
+            }
+            using (window)
+            {
+                WaitFor(() => window.Status == "Reconnecting...");
+                WaitFor(() => window.Status == "Disconnected", 60);
+                using var server = new OrderServer();
+                var id = server.PlaceOrder();
+                WaitFor(() => window.Log.Contains($"Order {id} confirmed."));
+                Assert.Equal("Connected (Online)", window.Status);
+            }
         }
 
         static void WaitFor(Func<bool> condition, int seconds = 30)
@@ -119,9 +167,20 @@ namespace PrintOrder.Tests
             public string Status => Read("lblStatus");
             public string Log => Read("txtLog");
 
+            public void ClickManualCheck() => OnUi(() => { form.Controls.OfType<Button>().Single().PerformClick(); return 0; });
+
             string Read(string name) => OnUi(() => form.Controls[name].Text);
 
-            public void Dispose() => form.Invoke(new Action(form.Close));
+            // The program ends with its window; the tests go on, so its timer and connection stop with it.
+            public void Dispose() => OnUi(() =>
+            {
+                ((System.Windows.Forms.Timer)Field("_pollingTimer")).Dispose();
+                _ = ((HubConnection)Field("_connection")).DisposeAsync();
+                form.Close();
+                return 0;
+            });
+
+            object Field(string name) => typeof(Form1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
         }
 
         // stubs/OrderServer, started from its build output on the tests' loopback address; disposing stops it.
