@@ -11,6 +11,7 @@ namespace PrintOrder
         private int _currentBusinessId;
         private string _currentBusinessName;
         private bool _isReconnecting = false;
+        private readonly SemaphoreSlim _checkLock = new SemaphoreSlim(1, 1);
 
         private HubConnection _connection;
         private System.Windows.Forms.Timer _pollingTimer;
@@ -150,6 +151,7 @@ namespace PrintOrder
 
         private async Task CheckForPendingOrders()
         {
+            await _checkLock.WaitAsync();
             try
             {
                 using (var client = new HttpClient())
@@ -167,7 +169,7 @@ namespace PrintOrder
                             Log($"Found {orders.Count} pending orders.");
                             foreach (var order in orders)
                             {
-                                ProcessPrint(order);
+                                await ProcessPrint(order);
                             }
                         }
                     }
@@ -177,14 +179,18 @@ namespace PrintOrder
             {
                 Log("API Check Error: " + ex.Message);
             }
+            finally
+            {
+                _checkLock.Release();
+            }
         }
 
-        private void ProcessPrint(OrderDto order)
+        private async Task ProcessPrint(OrderDto order)
         {
             try
             {
                 PrintReceipt(order);
-                ConfirmPrintOnServer(order.Id);
+                await ConfirmPrintOnServer(order.Id);
             }
             catch (Exception ex)
             {
@@ -253,7 +259,7 @@ namespace PrintOrder
             }
         }
 
-        private async void ConfirmPrintOnServer(long orderId)
+        private async Task ConfirmPrintOnServer(long orderId)
         {
             using (var client = new HttpClient())
             {

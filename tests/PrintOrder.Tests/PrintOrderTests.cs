@@ -84,6 +84,20 @@ namespace PrintOrder.Tests
         }
 
         [Fact]
+        public void ManualChecksDuringAPushPrintEachOrderOnce()
+        {
+            using var server = new OrderServer();
+            using var window = new MainWindow();
+            WaitFor(() => window.Status == "Connected (Online)");
+            var id = server.PlaceOrder();
+            window.ClickManualCheck();
+            window.ClickManualCheck();
+            WaitFor(() => window.Log.Contains($"Order {id} confirmed."));
+            Thread.Sleep(2000);
+            Assert.Single(Regex.Matches(window.Log, $"Order {id} Printed").Cast<Match>());
+        }
+
+        [Fact]
         public void AfterALostConnectionTheTimerReconnectsAndPrintsWhatIsPending()
         {
             MainWindow window;
