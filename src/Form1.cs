@@ -265,7 +265,7 @@ namespace PrintOrder
             {
                 try
                 {
-                    await client.PostAsync($"{BASE_URL}/api/PrintApi/confirm/{orderId}", null);
+                    (await client.PostAsync($"{BASE_URL}/api/PrintApi/confirm/{orderId}", null)).EnsureSuccessStatusCode();
                     Log($"Order {orderId} confirmed.");
                 }
                 catch

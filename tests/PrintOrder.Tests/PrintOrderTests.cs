@@ -98,6 +98,31 @@ namespace PrintOrder.Tests
         }
 
         [Fact]
+        public void AConfirmTheServerRefusesIsNotLoggedAsConfirmed()
+        {
+            // A server that lists order 7 as pending and answers every other call, the confirm among them, with an error.
+            using var server = new HttpListener();
+            server.Prefixes.Add(OrderServer.Url + "/");
+            server.Start();
+            Task.Run(() =>
+            {
+                while (server.IsListening)
+                {
+                    var context = server.GetContext();
+                    var pending = context.Request.Url.AbsolutePath.StartsWith("/api/PrintApi/pending/");
+                    var body = Encoding.UTF8.GetBytes(pending ? "[{\"id\":7,\"businessName\":\"Test\",\"date\":\"today\",\"items\":[]}]" : "");
+                    context.Response.StatusCode = pending ? 200 : 500;
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            });
+            using var window = new MainWindow();
+            WaitFor(() => window.Log.Contains("Order 7 Printed."));
+            WaitFor(() => window.Log.Contains("Failed to confirm order 7 on server."));
+            Assert.DoesNotContain("Order 7 confirmed.", window.Log);
+        }
+
+        [Fact]
         public void AfterALostConnectionTheTimerReconnectsAndPrintsWhatIsPending()
         {
             MainWindow window;
