@@ -111,7 +111,7 @@ namespace PrintOrder
             _pollingTimer.Tick += async (s, e) => await MaintenanceLoop();
             _pollingTimer.Start();
 
-            Task.Run(() => MaintenanceLoop());
+            this.Load += (s, e) => Task.Run(() => MaintenanceLoop());
         }
 
         private async Task MaintenanceLoop()
