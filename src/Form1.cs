@@ -200,17 +200,17 @@ namespace PrintOrder
 
         private void PrintReceipt(OrderDto order)
         {
-            PrintDocument pd = new PrintDocument();
+            using PrintDocument pd = new PrintDocument();
             pd.PrintPage += (s, e) =>
             {
                 var g = e.Graphics;
                 float y = 10;
                 float width = 280;
-                Font fontHeader = new Font("Tahoma", 12, FontStyle.Bold);
-                Font fontBody = new Font("Tahoma", 9);
-                Font fontSmall = new Font("Tahoma", 8);
-                StringFormat center = new StringFormat { Alignment = StringAlignment.Center };
-                StringFormat right = new StringFormat { FormatFlags = StringFormatFlags.DirectionRightToLeft };
+                using Font fontHeader = new Font("Tahoma", 12, FontStyle.Bold);
+                using Font fontBody = new Font("Tahoma", 9);
+                using Font fontSmall = new Font("Tahoma", 8);
+                using StringFormat center = new StringFormat { Alignment = StringAlignment.Center };
+                using StringFormat right = new StringFormat { FormatFlags = StringFormatFlags.DirectionRightToLeft };
 
                 g.DrawString(order.BusinessName, fontHeader, Brushes.Black, new RectangleF(0, y, width, 25), center);
                 y += 30;
