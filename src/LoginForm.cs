@@ -27,7 +27,7 @@ namespace PrintOrder
             this.MaximizeBox = false;
         }
 
-        private async void btnLogin_Click_1(object sender, EventArgs e)
+        private async void btnLogin_Click(object sender, EventArgs e)
         {
             string username = txtUsername.Text.Trim();
             string password = txtPassword.Text.Trim();
@@ -58,7 +58,7 @@ namespace PrintOrder
 
                         if (result != null && result.businessId > 0)
                         {
-                            // ✅ اینجا مقدار را در کلاس برنامه ذخیره می‌کنیم
+                            // اینجا مقدار را در کلاس برنامه ذخیره می‌کنیم
                             Program.BusinessId = result.businessId;
                             Program.BusinessName = result.businessName;
 
@@ -112,7 +112,7 @@ namespace PrintOrder
             btnLogin.TabIndex = 0;
             btnLogin.Text = "ورود";
             btnLogin.UseVisualStyleBackColor = true;
-            btnLogin.Click += btnLogin_Click_1;
+            btnLogin.Click += btnLogin_Click;
 
             txtUsername.Location = new Point(124, 51);
             txtUsername.Name = "txtUsername";
