@@ -231,8 +231,7 @@ namespace PrintOrder
                 {
                     g.DrawString(item.Name, fontBody, Brushes.Black, new RectangleF(width - 160, y, 150, 20), right);
                     g.DrawString($"x{item.Quantity}", fontBody, Brushes.Black, new RectangleF(80, y, 40, 20));
-                    string totalStr = ((decimal)(item.UnitPrice * item.Quantity)).ToString("N0");
-                    g.DrawString(totalStr, fontBody, Brushes.Black, new RectangleF(10, y, 70, 20));
+                    g.DrawString((item.UnitPrice * item.Quantity).ToString("N0"), fontBody, Brushes.Black, new RectangleF(10, y, 70, 20));
                     y += 20;
                 }
 
